@@ -136,10 +136,9 @@ namespace ZenmeMex.Services
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(config);
-                // This is flat pretty-printing by text replacement, and nesting depth is not
-                // shown. For example, {"A":1,"B":{"C":2}} becomes lines "{", "  "A":1,", "
-                // "B":{", "  "C":2", "}", "}".
-                json = json.Replace("{\"", "{\r\n  \"").Replace(",\"", ",\r\n  \"").Replace("}", "\r\n}");
+                // Indented by Loc's formatter, which leaves the text inside strings as it is, so a
+                // path such as C:\{Projets} keeps its braces.
+                json = Loc.FormatJson(json);
                 
                 File.WriteAllText(configPath, json);
                 return true;
@@ -158,7 +157,7 @@ namespace ZenmeMex.Services
             {
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(config);
-                json = json.Replace("{\"", "{\r\n  \"").Replace(",\"", ",\r\n  \"").Replace("}", "\r\n}");
+                json = Loc.FormatJson(json);
                 File.WriteAllText(destinationPath, json);
                 return true;
             }

@@ -215,6 +215,16 @@ namespace ZenmeMex.Services
         }
 
         /// <summary>
+        /// Joins a drive letter and a task's subfolder, which starts with a backslash: "E:\" and
+        /// "\Sauvegardes\MesDonnees" give "E:\Sauvegardes\MesDonnees". Path.Combine would keep
+        /// only the subfolder, since it reads a leading backslash as a rooted path.
+        /// </summary>
+        public static string BuildDestinationRoot(string driveLetter, string targetSubFolder)
+        {
+            return (driveLetter ?? string.Empty).TrimEnd('\\') + "\\" + (targetSubFolder ?? string.Empty).TrimStart('\\');
+        }
+
+        /// <summary>
         /// Version surchargée de ResolveDrive prenant en paramètre une tâche complète.
         /// </summary>
         public static DriveResolutionResult ResolveDrive(BackupTask task)

@@ -138,6 +138,16 @@ namespace ZenmeMex.Services
             { "SummaryCopied", "Le bilan a été copié dans le presse-papiers." },
             { "ReportSavedLocal", "Rapport sauvegardé sous : {0}" },
             { "ReportSavedDest", "Rapport copié sur le support : {0}" },
+            { "ExportConfig", "Exporter les tâches..." },
+            { "ImportConfig", "Importer des tâches..." },
+            { "OpenConfigFolder", "📁 Ouvrir le dossier des paramètres" },
+            { "ConfigFileError", "Le fichier de configuration n'a pas pu être lu ou écrit." },
+            { "RunStatusSuccess", "Réussie" },
+            { "RunStatusErrors", "Terminée avec {0} erreur(s)" },
+            { "RunStatusStopped", "Interrompue" },
+            { "SummaryFormat", "Tâche : {0}\nDestination : {1}\nType : {2}\nDébut : {3}\nDurée : {4}\n\nFichiers copiés : {5}\nFichiers inchangés : {6}\nÉléments exclus : {7}\nErreurs : {8}\nVolume transféré : {9}" },
+            { "SummaryErrorsTitle", "Erreurs :" },
+            { "TaskDetailsFormat", "Nom : {0}\nType : {1}\n\nSources :\n{2}\n\nSous-dossier de destination : {3}\n\nSupports autorisés :\n{4}\n\nExclusions :\n{5}\n\nDernière exécution : {6}\nDernier statut : {7}" },
 
             { "Cancel", "Annuler" },
             { "SaveChanges", "Enregistrer les modifications" },
@@ -285,6 +295,16 @@ namespace ZenmeMex.Services
             { "SummaryCopied", "Summary copied to clipboard." },
             { "ReportSavedLocal", "Report saved to: {0}" },
             { "ReportSavedDest", "Report saved to destination: {0}" },
+            { "ExportConfig", "Export tasks..." },
+            { "ImportConfig", "Import tasks..." },
+            { "OpenConfigFolder", "📁 Open settings folder" },
+            { "ConfigFileError", "The configuration file could not be read or written." },
+            { "RunStatusSuccess", "Succeeded" },
+            { "RunStatusErrors", "Finished with {0} error(s)" },
+            { "RunStatusStopped", "Stopped" },
+            { "SummaryFormat", "Task: {0}\nDestination: {1}\nType: {2}\nStarted: {3}\nDuration: {4}\n\nFiles copied: {5}\nFiles unchanged: {6}\nItems excluded: {7}\nErrors: {8}\nVolume transferred: {9}" },
+            { "SummaryErrorsTitle", "Errors:" },
+            { "TaskDetailsFormat", "Name: {0}\nType: {1}\n\nSources:\n{2}\n\nDestination subfolder: {3}\n\nAuthorized drives:\n{4}\n\nExclusions:\n{5}\n\nLast run: {6}\nLast status: {7}" },
 
             { "Cancel", "Cancel" },
             { "SaveChanges", "Save Changes" },
@@ -584,7 +604,7 @@ namespace ZenmeMex.Services
         /// unchanged. Example: {"a":"b","c":"d"} becomes "{", then "  "a" : "b",", then "  "c" :
         /// "d"", then "}" on four lines.
         /// </summary>
-        private static string FormatJson(string json)
+        internal static string FormatJson(string json)
         {
             var sb = new System.Text.StringBuilder();
             // Tracks whether the scan is inside a quoted string, so braces, commas and colons in
