@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -34,6 +33,7 @@ namespace ZenmeMex.UI
         private CancellationTokenSource _cancellation;
         private readonly List<Action> _texts = new List<Action>();
         private bool _refreshing;
+        private string _statusKey;
 
         private readonly ObservableCollection<LogEntry> _logs = new ObservableCollection<LogEntry>();
         private readonly ObservableCollection<BackupErrorItem> _errors = new ObservableCollection<BackupErrorItem>();
@@ -176,7 +176,8 @@ namespace ZenmeMex.UI
             _progressBar = new ProgressBar { Height = 8, Maximum = 100, Margin = new Thickness(0, 6, 0, 4), Foreground = Styles.GreenPrimary };
             _lblVolume = new TextBlock { Foreground = Styles.Neutral700 };
             _lblStats = new TextBlock { Foreground = Styles.Neutral700 };
-            SetStatus("StatusReady");
+            _statusKey = "StatusReady";
+            Text(() => _lblStatus.Text = Loc.Get(_statusKey));
             panel.Children.Add(_lblStatus);
             panel.Children.Add(_lblPhase);
             panel.Children.Add(_lblCurrentFile);
@@ -359,6 +360,7 @@ namespace ZenmeMex.UI
 
         private void SetStatus(string key)
         {
+            _statusKey = key;
             _lblStatus.Text = Loc.Get(key);
         }
 
