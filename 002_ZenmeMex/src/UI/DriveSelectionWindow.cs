@@ -97,17 +97,7 @@ namespace ZenmeMex.UI
                 Margin = new Thickness(0, 10, 0, 14)
             });
 
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var btnCancel = Styles.CreateSecondaryButton(Loc.Get("Cancel"));
-            btnCancel.Height = 32;
-            btnCancel.Margin = new Thickness(0, 0, 10, 0);
-            btnCancel.Click += (s, e) => DialogResult = false;
-            _btnStart = Styles.CreateSoberButton(string.Empty, Styles.GreenPrimary, Styles.GreenHover, Brushes.White, true);
-            _btnStart.Height = 32;
-            _btnStart.Click += (s, e) => DialogResult = true;
-            actions.Children.Add(btnCancel);
-            actions.Children.Add(_btnStart);
-            panel.Children.Add(actions);
+            panel.Children.Add(Styles.CreateDialogActions(this, string.Empty, (s, e) => DialogResult = true, out _btnStart));
 
             UpdateStartButton();
             Content = panel;

@@ -28,16 +28,8 @@ namespace ZenmeMex.UI
             _txtValue = new TextBox { Text = value, Height = 26, VerticalContentAlignment = VerticalAlignment.Center };
             panel.Children.Add(_txtValue);
 
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-            var btnCancel = Styles.CreateSecondaryButton(Loc.Get("Cancel"));
-            btnCancel.Height = 30;
-            btnCancel.Margin = new Thickness(0, 0, 10, 0);
-            btnCancel.Click += (s, e) => DialogResult = false;
-            var btnSave = Styles.CreateSoberButton(Loc.Get("Save"), Styles.GreenPrimary, Styles.GreenHover, Brushes.White, true);
-            btnSave.Height = 30;
-            btnSave.Click += (s, e) => DialogResult = true;
-            actions.Children.Add(btnCancel);
-            actions.Children.Add(btnSave);
+            var actions = Styles.CreateDialogActions(this, Loc.Get("Save"), (s, e) => DialogResult = true, out _);
+            actions.Margin = new Thickness(0, 16, 0, 0);
             panel.Children.Add(actions);
             Content = panel;
             Loaded += (s, e) => { _txtValue.Focus(); _txtValue.SelectAll(); };

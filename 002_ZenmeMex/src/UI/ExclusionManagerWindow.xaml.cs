@@ -90,17 +90,7 @@ namespace ZenmeMex.UI
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Padding = new Thickness(20, 10, 20, 10)
             };
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var btnCancel = Styles.CreateSecondaryButton(Loc.Get("Cancel"));
-            btnCancel.Height = 32;
-            btnCancel.Margin = new Thickness(0, 0, 10, 0);
-            btnCancel.Click += (s, e) => DialogResult = false;
-            var btnSave = Styles.CreateSoberButton(Loc.Get("SaveChanges"), Styles.GreenPrimary, Styles.GreenHover, Brushes.White, true);
-            btnSave.Height = 32;
-            btnSave.Click += (s, e) => SaveChanges();
-            actions.Children.Add(btnCancel);
-            actions.Children.Add(btnSave);
-            footer.Child = actions;
+            footer.Child = Styles.CreateDialogActions(this, Loc.Get("SaveChanges"), (s, e) => SaveChanges(), out _);
             DockPanel.SetDock(footer, Dock.Bottom);
             root.Children.Add(footer);
 

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using ZenmeMex.Services;
 
 namespace ZenmeMex.UI
 {
@@ -36,6 +37,25 @@ namespace ZenmeMex.UI
             button.BorderBrush = Neutral300;
             button.BorderThickness = new Thickness(1);
             return button;
+        }
+
+        /// <summary>
+        /// The right-aligned footer of the task editor and the small dialogs: Cancel closes the
+        /// dialog with a false result, and the green primary button beside it runs its action.
+        /// </summary>
+        public static StackPanel CreateDialogActions(Window dialog, string primaryText, RoutedEventHandler primary, out Button primaryButton)
+        {
+            var cancel = CreateSecondaryButton(Loc.Get("Cancel"));
+            cancel.Height = 32;
+            cancel.Margin = new Thickness(0, 0, 10, 0);
+            cancel.Click += (s, e) => dialog.DialogResult = false;
+            primaryButton = CreateSoberButton(primaryText, GreenPrimary, GreenHover, Brushes.White, true);
+            primaryButton.Height = 32;
+            primaryButton.Click += primary;
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            actions.Children.Add(cancel);
+            actions.Children.Add(primaryButton);
+            return actions;
         }
 
         /// <summary>
