@@ -1,6 +1,7 @@
 /*
  * Tests of BackupEngine.RunBackup on trees made in a temporary folder: incremental and full runs,
- * the four kinds of exclusion rule, a missing source, a cancelled run and the parallel copy.
+ * a locked source, the four kinds of exclusion rule, a missing source, a cancelled run and the
+ * parallel copy.
  */
 using System;
 using System.Collections.Generic;
@@ -73,6 +74,16 @@ namespace ZenmeMex.Tests
             Assert.Equal(2, second.FilesSkippedUnchanged);
             Assert.Equal(0, second.ErrorsCount);
             Assert.Equal(Tree(_source), Tree(Copied));
+
+            // A changed source that another program holds locked is an error, and its earlier
+            // copy stays in the backup.
+            Write("a.txt", "alpha changed");
+            using (new FileStream(Path.Combine(_source, "a.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                var locked = engine.RunBackup(Task(), _destination, CancellationToken.None);
+                Assert.Equal(1, locked.ErrorsCount);
+            }
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(Copied, "a.txt")));
         }
 
         [Fact]

@@ -84,6 +84,10 @@ namespace ZenmeMex.Services
         /// </summary>
         private double _currentSpeed;
         /// <summary>
+        /// Parallel workers report at the same time, so one speed sample is taken at a time.
+        /// </summary>
+        private readonly object _speedLock = new object();
+        /// <summary>
         /// Volume forecast from the comparison pass. ReportProgress divides by it for the
         /// percentage and the ETA, and a value of zero turns both off.
         /// </summary>
@@ -405,16 +409,19 @@ namespace ZenmeMex.Services
         /// </summary>
         private void ReportProgress(int current, int total, string fileName, string filePath, long totalBytes, long fileBytes, long fileTotalBytes)
         {
-            DateTime now = DateTime.UtcNow;
-            double elapsedSinceLastReport = (now - _lastSpeedCalcTime).TotalSeconds;
-
-            if (elapsedSinceLastReport >= 0.4)
+            lock (_speedLock)
             {
-                // For example, 20 MB more than the last sample over 0.5 s gives 40 MB/s.
-                long deltaBytes = totalBytes - _lastReportedBytes;
-                _currentSpeed = elapsedSinceLastReport > 0 ? (double)deltaBytes / elapsedSinceLastReport : 0;
-                _lastReportedBytes = totalBytes;
-                _lastSpeedCalcTime = now;
+                DateTime now = DateTime.UtcNow;
+                double elapsedSinceLastReport = (now - _lastSpeedCalcTime).TotalSeconds;
+
+                if (elapsedSinceLastReport >= 0.4)
+                {
+                    // For example, 20 MB more than the last sample over 0.5 s gives 40 MB/s.
+                    long deltaBytes = totalBytes - _lastReportedBytes;
+                    _currentSpeed = elapsedSinceLastReport > 0 ? (double)deltaBytes / elapsedSinceLastReport : 0;
+                    _lastReportedBytes = totalBytes;
+                    _lastSpeedCalcTime = now;
+                }
             }
 
             double volumePercent = 0;
@@ -594,7 +601,8 @@ namespace ZenmeMex.Services
         /// <summary>
         /// Copies one pair, or skips it in incremental mode when size and write time match, and
         /// then stamps the source write time on the copy. Every failure is counted, the destination
-        /// file is deleted and a translated reason is emitted, so one bad file never stops the run.
+        /// file is deleted once the copy has opened it, and a translated reason is emitted, so one
+        /// bad file never stops the run.
         /// </summary>
         private void ProcessSingleFile(
             string srcPath,
@@ -605,6 +613,9 @@ namespace ZenmeMex.Services
             int currentIndex,
             int totalFiles)
         {
+            // Set once the copy has opened, and so truncated, the destination. Before that, a
+            // failure such as a locked source leaves the earlier backup copy untouched.
+            bool destinationOpened = false;
             try
             {
                 FileInfo srcInfo = new FileInfo(srcPath);
@@ -640,7 +651,7 @@ namespace ZenmeMex.Services
                     Directory.CreateDirectory(destDirPath);
                 }
 
-                CopyFileWithProgress(srcPath, destPath, cancelToken, stats, currentIndex, totalFiles);
+                CopyFileWithProgress(srcPath, destPath, cancelToken, stats, currentIndex, totalFiles, ref destinationOpened);
 
                 try
                 {
@@ -664,14 +675,14 @@ namespace ZenmeMex.Services
             catch (UnauthorizedAccessException ex)
             {
                 Interlocked.Increment(ref stats.ErrorsCount);
-                CleanPartialFile(destPath);
+                if (destinationOpened) CleanPartialFile(destPath);
                 EmitLog(LogLevel.Error, $"Acces refuse : {Path.GetFileName(srcPath)}", srcPath);
                 EmitError(srcPath, destPath, "Acces refuse (droits administrateur necessaires ou fichier protege)", ex.Message);
             }
             catch (IOException ioEx)
             {
                 Interlocked.Increment(ref stats.ErrorsCount);
-                CleanPartialFile(destPath);
+                if (destinationOpened) CleanPartialFile(destPath);
                 // Maps the error's HRESULT to a reason the user can read and keeps the raw message
                 // as the technical detail.
                 string detailReason = TranslateIoError(ioEx);
@@ -681,7 +692,7 @@ namespace ZenmeMex.Services
             catch (Exception ex)
             {
                 Interlocked.Increment(ref stats.ErrorsCount);
-                CleanPartialFile(destPath);
+                if (destinationOpened) CleanPartialFile(destPath);
                 EmitLog(LogLevel.Error, $"Erreur sur {Path.GetFileName(srcPath)} : {ex.Message}", srcPath);
                 EmitError(srcPath, destPath, "Erreur inattendue", ex.Message);
             }
@@ -693,7 +704,7 @@ namespace ZenmeMex.Services
         /// read and thrown as OperationCanceledException, which ProcessSingleFile handles by
         /// deleting the destination.
         /// </summary>
-        private void CopyFileWithProgress(string srcPath, string destPath, CancellationToken cancelToken, BackupStats stats, int currentIndex, int totalFiles)
+        private void CopyFileWithProgress(string srcPath, string destPath, CancellationToken cancelToken, BackupStats stats, int currentIndex, int totalFiles, ref bool destinationOpened)
         {
             byte[] buffer = new byte[65536];
             FileInfo fileInfo = new FileInfo(srcPath);
@@ -706,6 +717,7 @@ namespace ZenmeMex.Services
             using (FileStream srcStream = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (FileStream destStream = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
+                destinationOpened = true;
                 int bytesRead;
                 while ((bytesRead = srcStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
