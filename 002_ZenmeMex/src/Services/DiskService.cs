@@ -305,10 +305,9 @@ namespace ZenmeMex.Services
             // 2. Si lettre différente, chercher par N° de série unique
             foreach (var currentDrive in connectedDrives)
             {
-                // Each connected drive is tested against the selected serial and then against the
-                // authorized list before the next drive is looked at. An authorized drive that
-                // comes earlier in the enumeration therefore wins over the selected drive on a
-                // later letter.
+                // Every connected drive is tested against the selected serial before any is tested
+                // against the authorized list, so the selected drive on a later letter wins over
+                // an authorized drive that comes earlier in the enumeration.
                 if (!string.IsNullOrEmpty(selectedDriveSerial) && 
                     currentDrive.VolumeSerialNumber.Equals(selectedDriveSerial, StringComparison.OrdinalIgnoreCase))
                 {
@@ -319,7 +318,10 @@ namespace ZenmeMex.Services
                     result.Message = $"Le support « {currentDrive.VolumeLabel} » a changé de lettre : configuré sur {selectedDriveLetter}, actuellement sur {currentDrive.LastKnownDriveLetter}.";
                     return result;
                 }
+            }
 
+            foreach (var currentDrive in connectedDrives)
+            {
                 // 3. Si serial différent mais correspond à un autre disque autorisé
                 foreach (var authorized in authorizedDrives)
                 {
