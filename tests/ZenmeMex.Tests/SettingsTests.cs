@@ -1,6 +1,7 @@
 /*
  * Tests of the settings and texts that the main window starts from: ConfigService's file beside
- * the test assembly (default, migration, save and load, export and import) and Loc's languages.
+ * the test assembly (default, migration, save and load, an unreadable file, export and import,
+ * the AppData fallback) and Loc's languages.
  * Both keep static state and write beside the assembly, so they share one collection.
  */
 using System;
@@ -94,6 +95,39 @@ namespace ZenmeMex.Tests
             Assert.True(ConfigService.Save(config));
 
             AssertSameTasks(config, ConfigService.Load());
+
+            // While another program holds the file open against reading, Load gives the default
+            // task without writing it over the file.
+            using (new FileStream(_configPath, FileMode.Open, FileAccess.Read, FileShare.Write))
+            {
+                Assert.Single(ConfigService.Load().Tasks);
+            }
+            AssertSameTasks(config, ConfigService.Load());
+        }
+
+        public class ProgramFolderProbe : MarshalByRefObject
+        {
+            public string SaveAndGetPath() => ConfigService.Save(new AppConfig()) ? ConfigService.GetConfigFilePath() : null;
+        }
+
+        [Fact]
+        public void ProgramFolderThatTakesNoFileSendsTheSettingsToAppData()
+        {
+            // On Linux, not even root can create a file in /proc: it stands for a program folder
+            // that the user cannot write to.
+            var domain = AppDomain.CreateDomain("readonly", null, new AppDomainSetup { ApplicationBase = "/proc/" });
+            string fallbackPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZenmeMex", "raldevan_config.json");
+            try
+            {
+                var probe = (ProgramFolderProbe)domain.CreateInstanceFromAndUnwrap(typeof(ProgramFolderProbe).Assembly.Location, typeof(ProgramFolderProbe).FullName);
+                Assert.Equal(fallbackPath, probe.SaveAndGetPath());
+                Assert.True(File.Exists(fallbackPath));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(fallbackPath);
+            }
         }
 
         [Fact]

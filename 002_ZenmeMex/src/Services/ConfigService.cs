@@ -1,7 +1,8 @@
 /*
  * Keeps the application's settings as one JSON file, turning an older single-task file into a
  * one-task list the first time it is loaded and creating a default task when nothing usable is
- * found. Load calls Save on both of those paths, so a usable file exists after the first run.
+ * found. Load calls Save on both of those paths, so a usable file exists after the first run,
+ * but leaves a file that it could not read as it is.
  * ImportConfig also calls Save, so an imported file replaces the current one. Every method works
  * out the path again through GetConfigFilePath. Failures are swallowed: Save and ExportConfig
  * return false, ImportConfig returns null, and Load falls back to the default.
@@ -31,11 +32,15 @@ namespace ZenmeMex.Services
         /// </summary>
         public static string GetConfigFilePath()
         {
-            // The AppData branch runs only if building the path next to the executable throws. It
-            // creates its ZenmeMex folder first, so a later Save can write there.
+            // The AppData branch runs when the executable's folder takes no new file, as a folder
+            // under Program Files does for a user who is not an administrator. It creates its
+            // ZenmeMex folder first, so a later Save can write there.
             try
             {
                 string exeDir = AppDomain.CurrentDomain.BaseDirectory;
+                string probePath = Path.Combine(exeDir, Path.GetRandomFileName());
+                File.WriteAllText(probePath, string.Empty);
+                File.Delete(probePath);
                 return Path.Combine(exeDir, ConfigFileName);
             }
             catch
@@ -65,9 +70,10 @@ namespace ZenmeMex.Services
                     
                     // Tenter de désérialiser le nouveau format AppConfig
                     AppConfig appConfig = serializer.Deserialize<AppConfig>(json);
-                    // Only a file with at least one task counts as the new format. A missing or
-                    // empty Tasks list sends the same text on to the older-format attempt below.
-                    if (appConfig != null && appConfig.Tasks != null && appConfig.Tasks.Count > 0)
+                    // A file that holds a Tasks list counts as the new format, even an empty one
+                    // as left by an import. Without that key the same text goes on to the
+                    // older-format attempt below.
+                    if (appConfig != null && appConfig.Tasks != null && (appConfig.Tasks.Count > 0 || serializer.Deserialize<Dictionary<string, object>>(json).ContainsKey("Tasks")))
                     {
                         return appConfig;
                     }
@@ -105,8 +111,9 @@ namespace ZenmeMex.Services
             // Par défaut, configuration avec une seule tâche de sauvegarde incrémentale
             AppConfig defaultConfig = new AppConfig();
             // Reached when the file is missing, when neither format yields a config, or when
-            // reading or parsing throws. In every one of these cases the default is saved over
-            // whatever file was there.
+            // reading or parsing throws. The default is saved only where no file is there, so a
+            // file that could not be read, such as one another program holds locked, keeps the
+            // user's tasks.
             BackupTask defaultTask = new BackupTask
             {
                 Name = "Sauvegarde Documents & Données",
@@ -114,7 +121,7 @@ namespace ZenmeMex.Services
             };
             defaultConfig.Tasks.Add(defaultTask);
             defaultConfig.SelectedTaskId = defaultTask.Id;
-            Save(defaultConfig);
+            if (!File.Exists(GetConfigFilePath())) Save(defaultConfig);
             return defaultConfig;
         }
 
@@ -166,8 +173,7 @@ namespace ZenmeMex.Services
 
         /// <summary>
         /// Import accepts any non-null task list, including an empty one, and immediately
-        /// overwrites the main file. After importing an empty list, the next Load takes the
-        /// older-format path.
+        /// overwrites the main file. After importing an empty list, the next Load returns it.
         /// </summary>
         public static AppConfig ImportConfig(string sourcePath)
         {
