@@ -140,7 +140,7 @@ namespace ZenmeMex.Models
         {
             get
             {
-                double bytes = (double)TotalBytesCopied;
+                double bytes = TotalBytesCopied;
                 // Binary steps of 1024 with French unit names: 1572864 bytes gives "1.5 Mo" (or
                 // "1,5 Mo" under a French culture), and 512 gives "512 octets".
                 if (bytes >= 1073741824) return string.Format("{0:0.00} Go", bytes / 1073741824.0);
@@ -155,7 +155,7 @@ namespace ZenmeMex.Models
             get
             {
                 // Same scale and units as FormattedBytes, applied to the planned total.
-                double bytes = (double)TotalBytesToCopy;
+                double bytes = TotalBytesToCopy;
                 if (bytes >= 1073741824) return string.Format("{0:0.00} Go", bytes / 1073741824.0);
                 if (bytes >= 1048576) return string.Format("{0:0.0} Mo", bytes / 1048576.0);
                 if (bytes >= 1024) return string.Format("{0:0.0} Ko", bytes / 1024.0);

@@ -418,7 +418,7 @@ namespace ZenmeMex.Services
                 {
                     // For example, 20 MB more than the last sample over 0.5 s gives 40 MB/s.
                     long deltaBytes = totalBytes - _lastReportedBytes;
-                    _currentSpeed = elapsedSinceLastReport > 0 ? (double)deltaBytes / elapsedSinceLastReport : 0;
+                    _currentSpeed = elapsedSinceLastReport > 0 ? deltaBytes / elapsedSinceLastReport : 0;
                     _lastReportedBytes = totalBytes;
                     _lastSpeedCalcTime = now;
                 }

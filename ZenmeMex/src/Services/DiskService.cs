@@ -102,8 +102,8 @@ namespace ZenmeMex.Services
                 // Sizes are in GiB, rounded to one decimal. For example, 500107862016 bytes /
                 // 1073741824 = 465.76, which becomes 465.8. AvailableFreeSpace is the space open
                 // to the current user.
-                double totalSizeGB = Math.Round((double)driveInfo.TotalSize / (1024.0 * 1024.0 * 1024.0), 1);
-                double freeSpaceGB = Math.Round((double)driveInfo.AvailableFreeSpace / (1024.0 * 1024.0 * 1024.0), 1);
+                double totalSizeGB = Math.Round(driveInfo.TotalSize / (1024.0 * 1024.0 * 1024.0), 1);
+                double freeSpaceGB = Math.Round(driveInfo.AvailableFreeSpace / (1024.0 * 1024.0 * 1024.0), 1);
 
                 return new TargetDriveInfo(
                     serialFormat,
